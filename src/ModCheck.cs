@@ -263,3 +263,74 @@ public sealed class ModTable
         public string Dim = "#9aa0a6", Absent = "#ff6b61", Cell = "#ffc766";
     }
 }
+
+/// How much a mod matters to the other side, from least to most, so the larger of two needs is
+/// the stricter one.
+public enum ModNeed
+{
+    None,
+    OwnOnly = None, // Belongs to its owner only: not compared
+    SameVersion,    // Whoever has it needs the same one
+    Required,       // Everyone needs the same one
+}
+
+/// What a row of <see cref="ModTable"/> shows, so each kind can have its own colour.
+public enum DiffKind { Missing, Extra, Version, Build }
+
+/// An author's own word on a mod, put on its assembly as
+/// [assembly: AssemblyMetadata("POGModCheck", "required")] or "same-version".
+public static class ModMarker
+{
+    private const string Key = "POGModCheck";
+
+    public enum Mark { None, Required, SameVersion, Unknown }
+
+    /// raw is the value as written, so a mark this version does not know can be named in the log.
+    public static Mark Read(System.Reflection.Assembly asm, out string raw)
+    {
+        var a = asm == null ? null : Attribute.GetCustomAttributes(asm, typeof(System.Reflection.AssemblyMetadataAttribute))
+            .Cast<System.Reflection.AssemblyMetadataAttribute>().FirstOrDefault(m => m.Key == Key);
+        raw = a?.Value;
+        if (a == null) return Mark.None;
+        return raw == "required" ? Mark.Required : raw == "same-version" ? Mark.SameVersion : Mark.Unknown;
+    }
+}
+
+/// The host's watch of joined players that send no list. No game library involved, so the timing
+/// can be tested.
+public sealed class PeerWatch
+{
+    private readonly ulong _serverId;
+    private readonly float _noAnswerAfter;
+    private readonly Dictionary<ulong, float> _joinedAt = new(); // The players present, first seen at
+    private readonly HashSet<ulong> _done = new();                // Answered or already reported
+
+    public PeerWatch(ulong serverId, float noAnswerAfter)
+    {
+        _serverId = serverId;
+        _noAnswerAfter = noAnswerAfter;
+    }
+
+    public void Present(List<ulong> ids, float now)
+    {
+        foreach (var id in ids)
+            if (id != _serverId && !_joinedAt.ContainsKey(id)) _joinedAt[id] = now;
+        // Only a player seen before can have left. One that answered before it was first seen
+        // keeps its answer.
+        foreach (var id in _joinedAt.Keys.Where(k => !ids.Contains(k)).ToList())
+        {
+            _joinedAt.Remove(id);
+            _done.Remove(id);
+        }
+    }
+
+    public void Answered(ulong id) => _done.Add(id);
+
+    /// A list, not a lazy sequence, so each player is marked as reported even if not all are read.
+    public List<ulong> Overdue(float now)
+    {
+        var o = _joinedAt.Where(p => now - p.Value > _noAnswerAfter && !_done.Contains(p.Key)).Select(p => p.Key).ToList();
+        _done.UnionWith(o);
+        return o;
+    }
+}

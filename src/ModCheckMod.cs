@@ -12,6 +12,9 @@ using UnityEngine;
 using Unity.Netcode;
 using Unity.Collections;
 using Il2CppGame.Menu;
+using ValneTra.ModCheck;
+
+[assembly: MelonInfo(typeof(ModCheckMod), "POG Mod Check", ModCheckMod.VERSION, "ValneTra")]
 
 namespace ValneTra.ModCheck;
 
@@ -391,9 +394,9 @@ public sealed partial class ModCheckMod : MelonMod
     void OnPopupButton(NetworkMenuPopup.PopupButtonFlag button)
     {
         if (_answer != 0) return;
-        // Any button other than Ok counts as Cancel. A second press is ignored until the first has
-        // been handled.
-        _answer = button == NetworkMenuPopup.PopupButtonFlag.Ok ? 1 : 2;
+        // Any button other than Continue, the one labelled Join, counts as Cancel. A second press is
+        // ignored until the first has been handled.
+        _answer = button == NetworkMenuPopup.PopupButtonFlag.Continue ? 1 : 2;
     }
 
     /// <summary>The game's popup tells nothing when it closes without a button: once it has not
@@ -587,6 +590,52 @@ public sealed partial class ModCheckMod : MelonMod
     }
 
     // ----- Messages ------------------------------------------------------------
+
+    /// <summary>The exchange after joining, each frame: the handler registered once a session,
+    /// the host watching its players, the player sending its list once and noting a silent host.</summary>
+    void Tick()
+    {
+        NetworkManager nm = NetworkManager.Singleton;
+        // No session: whatever the last one left is dropped, so the next one starts over.
+        if (nm == null || !nm.IsListening)
+        {
+            ResetSession();
+            return;
+        }
+
+        // Each session's manager has its own handlers, so a new one gets ours too.
+        CustomMessagingManager cmm = nm.CustomMessagingManager;
+        if (cmm != null && cmm != _registeredOn)
+        {
+            _handler ??= (Action<ulong, FastBufferReader>)OnMessage;
+            cmm.RegisterNamedMessageHandler(MessageName, _handler);
+            _registeredOn = cmm;
+        }
+
+        // Built here, not only on a first list: the host's silence window asks for its required mods.
+        EnsureLocal();
+        // The host replies to each list in OnMessage; here it only looks for players that send none.
+        if (nm.IsServer)
+        {
+            WatchPlayers(nm);
+            return;
+        }
+        if (!nm.IsConnectedClient) return;
+
+        float now = Time.unscaledTime;
+        if (!_sent)
+        {
+            Send(cmm, NetworkManager.ServerClientId);
+            _sent = true;
+            _sentAt = now;
+        }
+        else if (!_answered && !_noAnswerReported && now - _sentAt > NoAnswerAfter)
+        {
+            _noAnswerReported = true;
+            LoggerInstance.Msg($"The host sent no mod list in {NoAnswerAfter:0} s: it has no POG Mod Check (or it is too old), so its mods cannot be compared.");
+            ShowSilence("Host: no mod check", "The host sent no mod list (no POG Mod Check there?).");
+        }
+    }
 
     void OnMessage(ulong sender, FastBufferReader reader)
     {
