@@ -1,3 +1,8 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Unity.Netcode;
 using Xunit;
 
 namespace ValneTra.ModCheck.Tests;
@@ -73,6 +78,32 @@ public class GameTests
             Assert.DoesNotContain("The online service", player.Output);
             Assert.DoesNotContain("joined", host.Output);
         }
+    }
+
+    [Fact]
+    public void AnEmptyComparisonJoinsAtOnce()
+    {
+        // A host of the test's own that refuses once with the player's own list, so the player
+        // finds no difference there.
+        var nm = new NetworkManager { Port = GameRun.FreePort() };
+        var refused = false;
+        nm.ConnectionApprovalCallback = (request, response) =>
+        {
+            var data = Encoding.UTF8.GetString(Enumerable.Range(0, request.Payload.Length).Select(i => request.Payload[i]).ToArray());
+            JoinOffer.TryParse(ConnectionPayload.FindOffer(data), out var offer);
+            response.Approved = refused;
+            response.Reason = JoinRefusal.Build(offer.Mods, 450);
+            refused = true;
+        };
+        nm.StartHost();
+        using var player = new GameRun(GameRun.Folder(content: true), $"join 127.0.0.1:{nm.Port}");
+        for (var until = DateTime.UtcNow.AddSeconds(15); !player.Output.Contains("The join's callback: in the game.") && DateTime.UtcNow < until; Thread.Sleep(20))
+            nm.Update();
+        nm.Shutdown();
+        nm.Update();
+        Assert.Contains("my exact comparison finds nothing that matters", player.Output);
+        Assert.Contains("The join's callback: in the game.", player.Output);
+        Assert.DoesNotContain("Asking the player", player.Output);
     }
 
     [Theory]
