@@ -89,8 +89,7 @@ public class GameTests
         var refused = false;
         nm.ConnectionApprovalCallback = (request, response) =>
         {
-            var data = Encoding.UTF8.GetString(Enumerable.Range(0, request.Payload.Length).Select(i => request.Payload[i]).ToArray());
-            JoinOffer.TryParse(ConnectionPayload.FindOffer(data), out var offer);
+            JoinOffer.TryParse(ConnectionPayload.FindOffer(Encoding.UTF8.GetString(request.Payload.ToArray())), out var offer);
             response.Approved = refused;
             response.Reason = JoinRefusal.Build(offer.Mods, 450);
             refused = true;

@@ -49,8 +49,7 @@ public class ModTests
         var nm = new NetworkManager();
         nm.NetworkConfig.ConnectionData = Encoding.UTF8.GetBytes(data);
         mod.BeforeStartClient(nm);
-        var bytes = nm.NetworkConfig.ConnectionData;
-        return Encoding.UTF8.GetString(Enumerable.Range(0, bytes.Length).Select(i => bytes[i]).ToArray());
+        return Encoding.UTF8.GetString(nm.NetworkConfig.ConnectionData.ToArray());
     }
 
     [Fact]

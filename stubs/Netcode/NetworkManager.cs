@@ -5,6 +5,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
@@ -90,9 +91,7 @@ public sealed class NetworkManager
         Begin();
         IsClient = true;
         DisconnectReason = "";
-        var data = NetworkConfig.ConnectionData;
-        var bytes = new byte[data?.Length ?? 0];
-        for (var i = 0; i < bytes.Length; i++) bytes[i] = data[i];
+        var bytes = NetworkConfig.ConnectionData?.ToArray() ?? Array.Empty<byte>();
         new Thread(() =>
         {
             try

@@ -56,13 +56,15 @@ namespace Il2CppInterop.Runtime.InteropTypes
 
 namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 {
-    public sealed class Il2CppStructArray<T> : Il2CppObjectBase where T : struct
+    public sealed class Il2CppStructArray<T> : Il2CppObjectBase, System.Collections.Generic.IEnumerable<T> where T : struct
     {
         private readonly T[] _items;
         public Il2CppStructArray(T[] items) => _items = items;
         public int Length => _items.Length;
         public T this[int i] => _items[i];
         public static implicit operator Il2CppStructArray<T>(T[] items) => items == null ? null : new(items);
+        public System.Collections.Generic.IEnumerator<T> GetEnumerator() => ((System.Collections.Generic.IEnumerable<T>)_items).GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }
 }
 
