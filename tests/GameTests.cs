@@ -1,7 +1,5 @@
-using System;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using Unity.Netcode;
 using Xunit;
 
@@ -96,12 +94,10 @@ public class GameTests
         };
         nm.StartHost();
         using var player = new GameRun(GameRun.Folder(content: true), $"join 127.0.0.1:{nm.Port}");
-        for (var until = DateTime.UtcNow.AddSeconds(15); !player.Output.Contains("The join's callback: in the game.") && DateTime.UtcNow < until; Thread.Sleep(20))
-            nm.Update();
+        player.WaitFor("The join's callback: in the game.", whileWaiting: nm.Update);
         nm.Shutdown();
         nm.Update();
         Assert.Contains("my exact comparison finds nothing that matters", player.Output);
-        Assert.Contains("The join's callback: in the game.", player.Output);
         Assert.DoesNotContain("Asking the player", player.Output);
     }
 

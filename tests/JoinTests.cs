@@ -1,15 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
-using System.Reflection.Emit;
 using Xunit;
+using static ValneTra.ModCheck.Tests.RulesTests;
 
 namespace ValneTra.ModCheck.Tests;
 
 public class JoinTests
 {
-    static ModEntry E(string id, string version, ModNeed need) => new(id, version, "", need);
     static List<ModEntry> L(params ModEntry[] e) => e.ToList();
     static JoinOffer Offer(params ModEntry[] e) => JoinOffer.From(L(e), JoinOffer.Kind.Check);
 
@@ -100,9 +98,7 @@ public class JoinTests
     [InlineData("POGModCheck", "Always", ModMarker.Mark.Unknown)]
     public void MarkIsRead(string key, string value, ModMarker.Mark mark)
     {
-        var attr = new CustomAttributeBuilder(typeof(AssemblyMetadataAttribute).GetConstructor(new[] { typeof(string), typeof(string) }),
-            new object[] { key, value });
-        var asm = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("M" + Guid.NewGuid().ToString("N")), AssemblyBuilderAccess.Run, new[] { attr });
+        var asm = ModTests.Marked("M" + Guid.NewGuid().ToString("N"), value, key);
         Assert.Equal(mark, ModMarker.Read(asm, out var raw));
         if (mark == ModMarker.Mark.Unknown) Assert.Equal(value, raw);
     }

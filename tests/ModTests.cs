@@ -35,14 +35,17 @@ public class ModTests
         return mod;
     }
 
-    private static void AddMod(string name, string mark = null)
+    /// An assembly of its own, with an author's mark under the key when a mark is given.
+    internal static Assembly Marked(string name, string mark, string key = "POGModCheck")
     {
         var marks = mark == null ? Array.Empty<CustomAttributeBuilder>() : new[] { new CustomAttributeBuilder(
-            typeof(AssemblyMetadataAttribute).GetConstructor(new[] { typeof(string), typeof(string) }), new object[] { "POGModCheck", mark }) };
-        var asm = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName(name), AssemblyBuilderAccess.Run, marks);
-        MelonTypeBase<MelonMod>.RegisteredMelons.Add(new Other
-            { Info = new MelonInfoAttribute(typeof(Other), name, "1.0", "test"), MelonAssembly = new MelonAssembly { Assembly = asm } });
+            typeof(AssemblyMetadataAttribute).GetConstructor(new[] { typeof(string), typeof(string) }), new object[] { key, mark }) };
+        return AssemblyBuilder.DefineDynamicAssembly(new AssemblyName(name), AssemblyBuilderAccess.Run, marks);
     }
+
+    private static void AddMod(string name, string mark = null) =>
+        MelonTypeBase<MelonMod>.RegisteredMelons.Add(new Other
+            { Info = new MelonInfoAttribute(typeof(Other), name, "1.0", "test"), MelonAssembly = new MelonAssembly { Assembly = Marked(name, mark) } });
 
     private static string Joining(ModCheckMod mod, string data)
     {

@@ -7,7 +7,7 @@ namespace ValneTra.ModCheck.Tests;
 /// The rules both sides compare by, and the list's text form.
 public class RulesTests
 {
-    static ModEntry E(string id, string version, ModNeed need, string hash = "") => new(id, version, hash, need);
+    internal static ModEntry E(string id, string version, ModNeed need, string hash = "") => new(id, version, hash, need);
 
     [Fact]
     public void OnlyWhatMattersDiffers()
