@@ -187,7 +187,7 @@ public sealed class ModTable
     /// <summary>
     /// A version of "1.2" with the hash "abcdef1234" shows as "1.2 (abcdef)".
     /// </summary>
-    private static string Built(ModEntry m) => m.Version + " (" + (m.Hash.Length > 6 ? m.Hash.Substring(0, 6) : m.Hash) + ")";
+    private static string Built(ModEntry m) => m.Version + " (" + (m.Hash.Length > BuildDigits ? m.Hash.Substring(0, BuildDigits) : m.Hash) + ")";
 
     /// The same three columns in the game's rich text: each column placed at a share of the line,
     /// each cell coloured by what it shows.

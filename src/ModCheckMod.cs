@@ -372,7 +372,7 @@ public sealed partial class ModCheckMod : MelonMod
         {
             // The popup's warnings go to the log
             Action<NetworkMenuPopup.PopupButtonFlag> onButton = b => OnPopupButton(b);
-            bool shown = _popup.Show("Your mods differ from the host's.\nJoin anyway?", table, onButton,
+            bool shown = _popup.Show(ModDiff.PopupQuestion, table, onButton,
                 w => LoggerInstance.Warning(w));
             if (shown)
             {
@@ -387,7 +387,7 @@ public sealed partial class ModCheckMod : MelonMod
             _popup.Close();
         }
         _choiceInGamePopup = false;
-        _fallback.Show("Your mods differ from the host's.\nJoin anyway?", table);
+        _fallback.Show(ModDiff.PopupQuestion, table);
         LoggerInstance.Msg("Asking the player: Join anyway or Cancel (my own window; Enter joins, Esc cancels).");
     }
 

@@ -77,7 +77,7 @@ static class Patch_ReconnectStep
         try
         {
             // Any other content goes through the game's step untouched.
-            if (__instance.contentKey != "POGModCheck:choice") return true;
+            if (__instance.contentKey != ModCheckMod.RetrySentinel) return true;
             // A state of -1 and a false result end the enumerator, so the game's coroutine is
             // never stepped again.
             __instance.__1__state = -1;
