@@ -371,8 +371,7 @@ public sealed partial class ModCheckMod : MelonMod
         try
         {
             // The popup's warnings go to the log
-            Action<NetworkMenuPopup.PopupButtonFlag> onButton = b => OnPopupButton(b);
-            bool shown = _popup.Show(ModDiff.PopupQuestion, table, onButton,
+            bool shown = _popup.Show(ModDiff.PopupQuestion, table, OnPopupButton,
                 w => LoggerInstance.Warning(w));
             if (shown)
             {
