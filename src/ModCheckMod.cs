@@ -768,20 +768,20 @@ public sealed partial class ModCheckMod : MelonMod
             // Order of precedence: network content, then the author's required mark, then the
             // Required config, then the author's same-version mark, then the SameVersion config.
             // Anything else belongs to its owner only.
-            ModNeed need = ModNeed.Required; string letter;
-            if (contentAssemblies.Contains(asmName)) letter = "network content through POGContentLib";
-            else if (mark == ModMarker.Mark.Required) letter = "its author marks it";
-            else if (Listed(required)) letter = "your config";
+            ModNeed need = ModNeed.Required; string reason;
+            if (contentAssemblies.Contains(asmName)) reason = "network content through POGContentLib";
+            else if (mark == ModMarker.Mark.Required) reason = "its author marks it";
+            else if (Listed(required)) reason = "your config";
             else
             {
                 need = ModNeed.SameVersion;
-                letter = mark == ModMarker.Mark.SameVersion ? "its author marks it"
+                reason = mark == ModMarker.Mark.SameVersion ? "its author marks it"
                     : Listed(sameVersion) ? "your config"
                     : null;
-                if (letter == null) need = ModNeed.OwnOnly;
+                if (reason == null) need = ModNeed.OwnOnly;
             }
-            if (need == ModNeed.Required) alwaysNames.Add(melon.Info.Name + " (" + letter + ")");
-            else if (need == ModNeed.SameVersion) sameNames.Add(melon.Info.Name + " (" + letter + ")");
+            if (need == ModNeed.Required) alwaysNames.Add(melon.Info.Name + " (" + reason + ")");
+            else if (need == ModNeed.SameVersion) sameNames.Add(melon.Info.Name + " (" + reason + ")");
 
             _local.Add(new ModEntry(melon.Info.Name, melon.Info.Version, HashOf(melon.MelonAssembly?.Assembly), need));
         }

@@ -9,14 +9,14 @@ public static class ModCompare
     public static ModDiff Compare(IEnumerable<ModEntry> mine, IEnumerable<ModEntry> theirs)
     {
         var d = new ModDiff();
-        var mine_ = Index(mine);
-        var theirs_ = Index(theirs);
+        var mineByKey = Index(mine);
+        var theirsByKey = Index(theirs);
         // Only mods they require count as missing. The ones they merely have do not.
-        foreach (var (key, e) in theirs_)
-            if (e.Required && !mine_.ContainsKey(key)) d.Missing.Add(e);
-        foreach (var (key, m) in mine_)
+        foreach (var (key, e) in theirsByKey)
+            if (e.Required && !mineByKey.ContainsKey(key)) d.Missing.Add(e);
+        foreach (var (key, m) in mineByKey)
         {
-            if (!theirs_.TryGetValue(key, out var t))
+            if (!theirsByKey.TryGetValue(key, out var t))
             { if (m.Required) d.Extra.Add(m); continue; } // A mod that only matters where it is already there
             // Compared when either side asks for it.
             if (!m.Compared && !t.Compared) continue;
